@@ -150,13 +150,8 @@ internal static class WorkspaceFilesHelper {
                     Name = attributes_ptr, Attributes = 0x40
                 };
                 IoStatus status;
-                var nt_access = access | 0x0012_0081;
-                IntPtr allocation = IntPtr.Zero;
-                var file_attributes = 0U;
-                var nt_share = share;
-                var nt_disposition = creation == 4 ? 3U : creation == 1 ? 2U : 1U;
-                NtCheck(NtCreateFile(out handle, nt_access, ref attributes, out status, allocation,
-                    file_attributes, nt_share, nt_disposition, 0x200020 | (directory ? 1U : 0), IntPtr.Zero, 0));
+                NtCheck(NtCreateFile(out handle, access | 0x0012_0081, ref attributes, out status, IntPtr.Zero,
+                    0, share, creation == 4 ? 3U : creation == 1 ? 2U : 1U, 0x200020 | (directory ? 1U : 0), IntPtr.Zero, 0));
             } finally {
                 Marshal.FreeHGlobal(native);
                 Marshal.FreeHGlobal(attributes_ptr);
