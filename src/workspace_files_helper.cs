@@ -133,7 +133,7 @@ internal static class WorkspaceFilesHelper {
         if (parent == null) {
             Require(path.Length == 3 && path[1] == ':' && creation == 3);
             handle = CreateFileW(Extended(path), access | 0x0012_0081, share, IntPtr.Zero,
-                creation, 0x0220_0000, IntPtr.Zero);
+                creation, DirectoryFlag | ReparseFlag, IntPtr.Zero);
             if (handle.IsInvalid) { var nativeError = Marshal.GetLastWin32Error(); handle.Dispose(); throw new Win32Exception(nativeError); }
         } else {
             SafeFileHandle directoryHandle;
@@ -151,7 +151,7 @@ internal static class WorkspaceFilesHelper {
                 };
                 IoStatus status;
                 NtCheck(NtCreateFile(out handle, access | 0x0012_0081, ref attributes, out status, IntPtr.Zero,
-                    0, share, creation == 4 ? 3U : creation == 1 ? 2U : 1U, 0x200020 | (directory ? 1U : 0), IntPtr.Zero, 0));
+                    0, share, creation == 4 ? 3U : creation == 1 ? 2U : 1U, ReparseFlag | 0x20 | (directory ? 1U : 0), IntPtr.Zero, 0));
             } finally {
                 Marshal.FreeHGlobal(native);
                 Marshal.FreeHGlobal(attributes_ptr);
