@@ -109,9 +109,9 @@ internal static class WorkspaceFilesHelper {
 
     private static void Same(Info before, SafeFileHandle file, BasicInfo times) {
         var after = Information(file);
-        var after_times = Times(file);
+        var afterTimes = Times(file);
         Require(before.Identity == after.Identity && before.Size == after.Size && before.Links == after.Links
-            && times.Write == after_times.Write && times.Change == after_times.Change);
+            && times.Write == afterTimes.Write && times.Change == afterTimes.Change);
     }
 
     private static void Valid(string relative) {
@@ -141,20 +141,20 @@ internal static class WorkspaceFilesHelper {
             var name = Path.GetFileName(path);
             Valid(name);
             var native = Marshal.StringToHGlobalUni(name);
-            var attributes_ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeString)));
+            var namePointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeString)));
             try {
-                var native_name = new UnicodeString { Length = (ushort)(name.Length * 2), MaximumLength = (ushort)(name.Length * 2 + 2), Buffer = native };
-                Marshal.StructureToPtr(native_name, attributes_ptr, false);
+                var nativeName = new UnicodeString { Length = (ushort)(name.Length * 2), MaximumLength = (ushort)(name.Length * 2 + 2), Buffer = native };
+                Marshal.StructureToPtr(nativeName, namePointer, false);
                 var attributes = new ObjectAttributes {
                     Length = (uint)Marshal.SizeOf(typeof(ObjectAttributes)), Root = directoryHandle.DangerousGetHandle(),
-                    Name = attributes_ptr, Attributes = 0x40
+                    Name = namePointer, Attributes = 0x40
                 };
                 IoStatus status;
                 NtCheck(NtCreateFile(out handle, access | 0x0012_0081, ref attributes, out status, IntPtr.Zero,
                     0, share, creation == 4 ? 3U : creation == 1 ? 2U : 1U, ReparseFlag | 0x20 | (directory ? 1U : 0), IntPtr.Zero, 0));
             } finally {
                 Marshal.FreeHGlobal(native);
-                Marshal.FreeHGlobal(attributes_ptr);
+                Marshal.FreeHGlobal(namePointer);
             }
         }
         try {
@@ -249,14 +249,14 @@ internal static class WorkspaceFilesHelper {
     private static void Rename(SafeFileHandle source, SafeFileHandle parent, string name) {
         Valid(name); Require(name.IndexOf('/') < 0);
         var bytes = Encoding.Unicode.GetBytes(name);
-        var root_offset = IntPtr.Size; var length_offset = root_offset + IntPtr.Size;
-        var name_offset = length_offset + 4; var size = name_offset + bytes.Length + 2;
+        var rootOffset = IntPtr.Size; var lengthOffset = rootOffset + IntPtr.Size;
+        var nameOffset = lengthOffset + 4; var size = nameOffset + bytes.Length + 2;
         var buffer = Marshal.AllocHGlobal(size);
         try {
             Marshal.Copy(new byte[size], 0, buffer, size);
-            Marshal.WriteIntPtr(buffer, root_offset, parent.DangerousGetHandle());
-            Marshal.WriteInt32(buffer, length_offset, bytes.Length);
-            Marshal.Copy(bytes, 0, IntPtr.Add(buffer, name_offset), bytes.Length);
+            Marshal.WriteIntPtr(buffer, rootOffset, parent.DangerousGetHandle());
+            Marshal.WriteInt32(buffer, lengthOffset, bytes.Length);
+            Marshal.Copy(bytes, 0, IntPtr.Add(buffer, nameOffset), bytes.Length);
             IoStatus status;
             Require(NtSetInformationFile(source, out status, buffer, (uint)size, 10) >= 0);
         } finally { Marshal.FreeHGlobal(buffer); }
@@ -329,7 +329,7 @@ internal static class WorkspaceFilesHelper {
             Directories[path] = directory;
             if (target != null) Directories[target] = destination;
             if (target != null) Barrier("copy-target:" + Path.GetFileName(target));
-            var before = Information(directory); Require(before.Directory); Own(directory); var before_times = Times(directory);
+            var before = Information(directory); Require(before.Directory); Own(directory); var beforeTimes = Times(directory);
             foreach (var name in Names(path)) {
                 if (mode == "scan" && Ignored(name)) continue;
                 Require(++Count <= (mode == "scan" ? 10000 : 20000));
@@ -357,7 +357,7 @@ internal static class WorkspaceFilesHelper {
                     Same(info, handle, times);
                 }
             }
-            Same(before, directory, before_times);
+            Same(before, directory, beforeTimes);
         }
     }
 
@@ -521,7 +521,7 @@ internal static class WorkspaceFilesHelper {
             else Require(args.Length == 5 && count <= 33554432);
             using (var stream = Open(item, Read, share: 1))
             using (var file_stream = new FileStream(stream, FileAccess.Read)) {
-                Same(info, stream, times); var checked_times = Times(stream);
+                Same(info, stream, times); var checkedTimes = Times(stream);
                 file_stream.Position = (long)offset;
                 var bytes = new byte[(int)Math.Min(count, info.Size - offset)];
                 var received = 0;
@@ -531,7 +531,7 @@ internal static class WorkspaceFilesHelper {
                     received += chunk;
                 }
                 Require(received == bytes.Length);
-                Same(info, stream, checked_times);
+                Same(info, stream, checkedTimes);
                 Output.Write(bytes, 0, bytes.Length);
             }
             }
