@@ -348,8 +348,8 @@ internal static class WorkspaceFilesHelper {
                             }
                         } else CopyFile(child, Path.Combine(target, name), info, times);
                     } else {
-                        var digest = ""; if (!info.Directory) using (var stream = Open(child, Read, share: 1))
-                        digest = Hash(stream, info, times);
+                        var digest = ""; if (!info.Directory) using (var input = Open(child, Read, share: 1))
+                        digest = Hash(input, info, times);
                         Text(relative + "\0" + (info.Directory ? "d" : "f") + "\0" + info.Identity + "\0" + info.Size + "\0" + digest + "\0");
                     }
                     if (info.Directory && mode != "copy") Tree(child, null, relative, depth + 1, mode);
@@ -514,24 +514,24 @@ internal static class WorkspaceFilesHelper {
             }
             Require(!info.Directory);
             if (operation == "hash") {
-                using (var stream = Open(item, Read, share: 1)) Text(Hash(stream, info, times)); return 0;
+                using (var input = Open(item, Read, share: 1)) Text(Hash(input, info, times)); return 0;
             }
             Require(operation == "read" || operation == "slice"); ulong offset = 0, count = info.Size;
             if (operation == "slice") { Require(args.Length == 7 && ulong.TryParse(args[5], out offset) && ulong.TryParse(args[6], out count) && offset <= info.Size && count <= 65536); }
             else Require(args.Length == 5 && count <= 33554432);
-            using (var stream = Open(item, Read, share: 1))
-            using (var file_stream = new FileStream(stream, FileAccess.Read)) {
-                Same(info, stream, times); var checkedTimes = Times(stream);
-                file_stream.Position = (long)offset;
+            using (var input = Open(item, Read, share: 1))
+            using (var stream = new FileStream(input, FileAccess.Read)) {
+                Same(info, input, times); var checkedTimes = Times(input);
+                stream.Position = (long)offset;
                 var bytes = new byte[(int)Math.Min(count, info.Size - offset)];
                 var received = 0;
                 while (received < bytes.Length) {
-                    var chunk = file_stream.Read(bytes, received, bytes.Length - received);
+                    var chunk = stream.Read(bytes, received, bytes.Length - received);
                     if (chunk <= 0) break;
                     received += chunk;
                 }
                 Require(received == bytes.Length);
-                Same(info, stream, checkedTimes);
+                Same(info, input, checkedTimes);
                 Output.Write(bytes, 0, bytes.Length);
             }
             }
