@@ -378,16 +378,16 @@ internal static class WorkspaceFilesHelper {
     }
 
     private static byte[] JunctionData(string target) {
-        var printable = Encoding.Unicode.GetBytes(@"\??\" + target);
-        var native = Encoding.Unicode.GetBytes(target);
-        var result = new byte[16 + printable.Length + 2 + native.Length + 2];
+        var substituteName = Encoding.Unicode.GetBytes(@"\??\" + target);
+        var printName = Encoding.Unicode.GetBytes(target);
+        var result = new byte[16 + substituteName.Length + 2 + printName.Length + 2];
         Array.Copy(BitConverter.GetBytes(MountPoint), 0, result, 0, 4);
         Array.Copy(BitConverter.GetBytes((ushort)(result.Length - 8)), 0, result, 4, 2);
-        Array.Copy(BitConverter.GetBytes((ushort)printable.Length), 0, result, 10, 2);
-        Array.Copy(BitConverter.GetBytes((ushort)(printable.Length + 2)), 0, result, 12, 2);
-        Array.Copy(BitConverter.GetBytes((ushort)native.Length), 0, result, 14, 2);
-        Array.Copy(printable, 0, result, 16, printable.Length);
-        Array.Copy(native, 0, result, 18 + printable.Length, native.Length);
+        Array.Copy(BitConverter.GetBytes((ushort)substituteName.Length), 0, result, 10, 2);
+        Array.Copy(BitConverter.GetBytes((ushort)(substituteName.Length + 2)), 0, result, 12, 2);
+        Array.Copy(BitConverter.GetBytes((ushort)printName.Length), 0, result, 14, 2);
+        Array.Copy(substituteName, 0, result, 16, substituteName.Length);
+        Array.Copy(printName, 0, result, 18 + substituteName.Length, printName.Length);
         return result;
     }
 
@@ -398,9 +398,9 @@ internal static class WorkspaceFilesHelper {
         var output = new byte[16384]; int returned;
         if (!DeviceIoControl(link, 0x000900A8, null, 0, output, output.Length, out returned, IntPtr.Zero) || returned < 16) return false;
         if (BitConverter.ToUInt32(output, 0) != MountPoint) return false;
-        var printable = BitConverter.ToUInt16(output, 8);
-        var native = BitConverter.ToUInt16(output, 10);
-        return printable + native + 16 <= returned && Encoding.Unicode.GetString(output, printable + 16, native)
+        var substituteOffset = BitConverter.ToUInt16(output, 8);
+        var substituteLength = BitConverter.ToUInt16(output, 10);
+        return substituteOffset + substituteLength + 16 <= returned && Encoding.Unicode.GetString(output, substituteOffset + 16, substituteLength)
             .Equals(@"\??\" + target, StringComparison.OrdinalIgnoreCase);
     }
 
