@@ -34,7 +34,7 @@ internal static class WorkspaceFilesHelper {
         public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
         public bool Directory { get { return (Attributes & 0x10) != 0; } }
         public bool Reparse { get { return (Attributes & ReparseAttribute) != 0; } }
-        public ulong Size { get { return Directory ? (ulong)0 : (((ulong)SizeHigh << 32) | SizeLow); } }
+        public ulong Size { get { return Directory ? 0 : (((ulong)SizeHigh << 32) | SizeLow); } }
         public string Identity { get { return Volume + ":" + (((ulong)IndexHigh << 32) | IndexLow); } }
     }
     [StructLayout(LayoutKind.Sequential)] private struct BasicInfo { public long Creation, Access, Write, Change; public uint Attributes; }
@@ -231,7 +231,7 @@ internal static class WorkspaceFilesHelper {
             ProcessInfo parent; Require(NtQueryInformationProcess(handle, 0, out parent, (uint)Marshal.SizeOf(typeof(ProcessInfo)), out returned) >= 0);
             var image = new StringBuilder(32768); var length = image.Capacity;
             Check(QueryFullProcessImageNameW(handle, 0, image, ref length));
-            return parent.Parent.ToInt64().ToString() == expected && image.ToString().Equals(System.IO.Path.Combine(Environment.SystemDirectory, "cmd.exe"), StringComparison.OrdinalIgnoreCase);
+            return parent.Parent.ToInt64().ToString() == expected && image.ToString().Equals(Path.Combine(Environment.SystemDirectory, "cmd.exe"), StringComparison.OrdinalIgnoreCase);
         } finally { CloseHandle(handle); }
     }
 
@@ -486,7 +486,7 @@ internal static class WorkspaceFilesHelper {
                 return 0;
             }
             if (operation == "purge" || operation == "usage") {
-                Require(args.Length == 6 && System.Text.RegularExpressions.Regex.IsMatch(requested, "^workspace-file-operations/[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$") && info.Directory && info.Identity == args[5]);
+                Require(args.Length == 6 && Regex.IsMatch(requested, "^workspace-file-operations/[a-f0-9]{8}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{4}-[a-f0-9]{12}$") && info.Directory && info.Identity == args[5]);
                 Count = 0; var size = PrivateTree(item, file, 0, false);
                 if (operation == "usage") Text(size.ToString()); else {
                     Count = 0; PrivateTree(item, file, 0, true); Remove(file);
